@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Concurrent;
 using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.ServiceProcess;
+using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Drawing;
@@ -12,6 +17,241 @@ using System.Windows.Forms;
 
 namespace KdsSyncServer
 {
+    /// <summary>
+    /// Starts the control panel, or with --service the Windows service itself, and holds what both
+    /// share: the log, the service's installation and the sync server on port 8088.
+    /// </summary>
+    public static class Program
+    {
+        private static readonly string ServiceName = new KdsSyncWindowsService().ServiceName;
+
+        // The latest JSON posted under each key. It lives only as long as the process that serves it.
+        private static readonly ConcurrentDictionary<string, string> syncValues = new ConcurrentDictionary<string, string>();
+        private static HttpListener listener;
+        private static readonly object logLock = new object();
+
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            // Environment.UserInteractive cannot tell the two apart: Mono always reports false.
+            if (args.Contains("--service"))
+            {
+                ServiceBase.Run(new KdsSyncWindowsService());
+            }
+            else
+            {
+                Application.EnableVisualStyles();
+                Application.Run(new ServiceManagerForm());
+            }
+        }
+
+        /// <summary>
+        /// Appends a timestamped line to KdsSyncServer.log beside the executable. A service has no
+        /// console, and its working folder is not its own.
+        /// </summary>
+        public static void Log(string message)
+        {
+            string path = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "KdsSyncServer.log");
+            lock (logLock)
+            {
+                File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + message + Environment.NewLine);
+            }
+        }
+
+        public static string GetLocalIpDisplay()
+        {
+            StringBuilder addresses = new StringBuilder();
+            foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (adapter.OperationalStatus != OperationalStatus.Up || adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback)
+                {
+                    continue;
+                }
+                foreach (UnicastIPAddressInformation address in adapter.GetIPProperties().UnicastAddresses)
+                {
+                    if (address.Address.AddressFamily == AddressFamily.InterNetwork)
+                    {
+                        addresses.AppendLine(address.Address.ToString());
+                    }
+                }
+            }
+            return addresses.Length > 0 ? addresses.ToString().TrimEnd() : "No network connection found.";
+        }
+
+        /// <summary>
+        /// The installed NexusKdsSyncServer service, or null when it is not installed.
+        /// </summary>
+        public static ServiceController GetInstalledService()
+        {
+            return ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == ServiceName);
+        }
+
+        public static void InstallAndStartService()
+        {
+            RunSc("create " + ServiceName + " binPath= \"\\\"" + typeof(Program).Assembly.Location + "\\\" --service\" start= auto DisplayName= \"Nexus KDS Local Sync Server\"");
+            using (ServiceController sc = GetInstalledService())
+            {
+                sc.Start();
+                sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(5));
+            }
+        }
+
+        /// <summary>
+        /// The panel calls this without a catch, so a failure is shown here.
+        /// </summary>
+        public static void UninstallWindowsService()
+        {
+            try
+            {
+                using (ServiceController sc = GetInstalledService())
+                {
+                    if (sc != null && sc.Status == ServiceControllerStatus.Running)
+                    {
+                        sc.Stop();
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(5));
+                    }
+                }
+                RunSc("delete " + ServiceName);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Uninstall failed: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        /// <summary>
+        /// Runs sc.exe and throws with its own output when it fails, so the caller can show why.
+        /// </summary>
+        private static void RunSc(string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("sc.exe", arguments);
+            info.UseShellExecute = false;
+            info.CreateNoWindow = true;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            using (Process sc = Process.Start(info))
+            {
+                string output = sc.StandardOutput.ReadToEnd() + sc.StandardError.ReadToEnd();
+                sc.WaitForExit();
+                if (sc.ExitCode != 0)
+                {
+                    throw new InvalidOperationException(output.Trim());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Serves the sync API on port 8088 until StopHttpServer is called, then returns. Each
+        /// request runs on the thread pool, so one slow display does not hold up the others.
+        /// </summary>
+        public static void StartHttpServer(bool listenOnAllInterfaces, bool logRequests)
+        {
+            HttpListener server = new HttpListener();
+            listener = server;
+            try
+            {
+                // The displays connect over the network, to the addresses that the panel lists.
+                server.Prefixes.Add(listenOnAllInterfaces ? "http://+:8088/" : "http://localhost:8088/");
+                server.Start();
+                Log("[HTTP] Listening on port 8088");
+                while (true)
+                {
+                    HttpListenerContext context = server.GetContext();
+                    ThreadPool.QueueUserWorkItem(delegate
+                    {
+                        // An exception on a pool thread would end the whole service.
+                        try
+                        {
+                            HandleSyncRequest(context, logRequests);
+                        }
+                        catch (Exception ex)
+                        {
+                            Log("[HTTP] Request failed: " + ex.Message);
+                        }
+                    });
+                }
+            }
+            catch (Exception ex)
+            {
+                // StopHttpServer clears listener before it ends GetContext with an exception.
+                // Anything else is logged, since a service thread has no one else to tell.
+                if (listener == server)
+                {
+                    Log("[HTTP] Server failed: " + ex.Message);
+                }
+            }
+        }
+
+        public static void StopHttpServer()
+        {
+            HttpListener server = listener;
+            listener = null;
+            if (server != null)
+            {
+                server.Close();
+            }
+        }
+
+        /// <summary>
+        /// POST /sync/&lt;key&gt; stores a JSON body as the key's latest value, GET /sync/&lt;key&gt;
+        /// answers it.
+        /// </summary>
+        private static void HandleSyncRequest(HttpListenerContext context, bool logRequests)
+        {
+            HttpListenerRequest request = context.Request;
+            string path = request.Url.AbsolutePath;
+            if (logRequests)
+            {
+                Log("[HTTP] " + request.HttpMethod + " " + path);
+            }
+
+            int status = 404;
+            string body = "{\"error\":\"Not found\"}";
+            string key = path.StartsWith("/sync/") ? path.Substring("/sync/".Length) : "";
+            string stored;
+            if (key.Length > 0 && request.HttpMethod == "POST")
+            {
+                using (StreamReader reader = new StreamReader(request.InputStream, Encoding.UTF8))
+                {
+                    body = reader.ReadToEnd();
+                }
+                // DeserializeObject takes an empty body for null without complaint.
+                bool isJson = body.Trim().Length > 0;
+                try
+                {
+                    new JavaScriptSerializer().DeserializeObject(body);
+                }
+                catch (ArgumentException)
+                {
+                    isJson = false;
+                }
+                if (isJson)
+                {
+                    syncValues[key] = body;
+                    status = 200;
+                    body = "{\"ok\":true}";
+                }
+                else
+                {
+                    status = 400;
+                    body = "{\"error\":\"Body is not JSON\"}";
+                }
+            }
+            else if (key.Length > 0 && request.HttpMethod == "GET" && syncValues.TryGetValue(key, out stored))
+            {
+                status = 200;
+                body = stored;
+            }
+
+            byte[] bytes = Encoding.UTF8.GetBytes(body);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "application/json; charset=utf-8";
+            context.Response.ContentLength64 = bytes.Length;
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+    }
+
     /// <summary>
     /// Control panel for the NexusKdsSyncServer Windows service. It polls the service every two
     /// seconds and shows one of three states: not installed, running, or anything else as stopped.
@@ -59,6 +299,8 @@ namespace KdsSyncServer
             // The port 8088 is written here and again in the running status text. Both must change
             // together.
             lblHeaderSubtitle.Text = "Background Windows Service for KDS & CDS Displays (Port " + 8088 + ")";
+            // Without this the Label takes & as a mnemonic prefix and shows "KDS _CDS".
+            lblHeaderSubtitle.UseMnemonic = false;
             lblHeaderSubtitle.Font = new Font("Segoe UI", 9.5F, FontStyle.Regular);
             lblHeaderSubtitle.ForeColor = Color.FromArgb(100, 116, 139);
             lblHeaderSubtitle.Location = new Point(25, 48);
@@ -118,6 +360,8 @@ namespace KdsSyncServer
             btnToggle.Size = new Size(115, 36);
             btnToggle.Location = new Point(24, 290);
             btnToggle.Cursor = Cursors.Hand;
+            // "Install & Start" would lose its & to a mnemonic, as the subtitle did.
+            btnToggle.UseMnemonic = false;
             btnToggle.Click += new EventHandler(OnToggleClick);
             this.Controls.Add(btnToggle);
 
