@@ -25,17 +25,23 @@ namespace KdsSyncServer.Tests
             string log = Path.Combine(Here, "KdsSyncServer.log");
             File.Delete(log);
             Run("mono-service", "-l:" + lockFile + " -d:" + Here + " " + Path.Combine(Here, "KdsSyncServer.exe") + " --service");
-            WaitUntil(Answers);
+            try
+            {
+                WaitUntil(Answers);
 
-            Assert.Equal(200, Send("POST", "/sync/kds-orders", "[{\"id\":7,\"item\":\"Soup\"}]").Key);
-            Assert.Equal(200, Send("POST", "/sync/cds-total", "{\"total\":12.5}").Key);
-            Assert.Equal("[{\"id\":7,\"item\":\"Soup\"}]", Send("GET", "/sync/kds-orders", null).Value);
-            Assert.Equal("{\"total\":12.5}", Send("GET", "/sync/cds-total", null).Value);
-            Assert.Equal(400, Send("POST", "/sync/kds-orders", "{not json").Key);
-            Assert.Equal("[{\"id\":7,\"item\":\"Soup\"}]", Send("GET", "/sync/kds-orders", null).Value);
-            Assert.Equal(404, Send("GET", "/elsewhere", null).Key);
+                Assert.Equal(200, Send("POST", "/sync/kds-orders", "[{\"id\":7,\"item\":\"Soup\"}]").Key);
+                Assert.Equal(200, Send("POST", "/sync/cds-total", "{\"total\":12.5}").Key);
+                Assert.Equal("[{\"id\":7,\"item\":\"Soup\"}]", Send("GET", "/sync/kds-orders", null).Value);
+                Assert.Equal("{\"total\":12.5}", Send("GET", "/sync/cds-total", null).Value);
+                Assert.Equal(400, Send("POST", "/sync/kds-orders", "{not json").Key);
+                Assert.Equal("[{\"id\":7,\"item\":\"Soup\"}]", Send("GET", "/sync/kds-orders", null).Value);
+                Assert.Equal(404, Send("GET", "/elsewhere", null).Key);
+            }
+            finally
+            {
+                Run("kill", "-TERM " + File.ReadAllText(lockFile).Trim());
+            }
 
-            Run("kill", "-TERM " + File.ReadAllText(lockFile).Trim());
             WaitUntil(() => !File.Exists(lockFile));
             Assert.False(Answers());
             string logText = File.ReadAllText(log);

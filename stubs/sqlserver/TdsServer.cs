@@ -128,9 +128,9 @@ namespace SqlServerStub
         {
             MemoryStream message = new MemoryStream();
             byte[] header = new byte[8];
+            type = 0;
             do
             {
-                type = 0;
                 if (!ReadExactly(stream, header))
                 {
                     return null;
