@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -120,7 +121,7 @@ namespace KdsSyncServer.Tests
         /// <summary>
         /// The status code and body of one request to the sync server.
         /// </summary>
-        private static System.Collections.Generic.KeyValuePair<int, string> Send(string method, string path, string body)
+        private static KeyValuePair<int, string> Send(string method, string path, string body)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:8088" + path);
             request.Method = method;
@@ -146,7 +147,7 @@ namespace KdsSyncServer.Tests
             using (response)
             using (StreamReader reader = new StreamReader(response.GetResponseStream()))
             {
-                return new System.Collections.Generic.KeyValuePair<int, string>((int)response.StatusCode, reader.ReadToEnd());
+                return new KeyValuePair<int, string>((int)response.StatusCode, reader.ReadToEnd());
             }
         }
     }
