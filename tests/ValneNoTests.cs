@@ -121,6 +121,8 @@ namespace ValneNo.Tests
             ProcessStartInfo info = new ProcessStartInfo("mono",
                 "\"" + Path.Combine(SqlServerStandIn.Here, "ValneNo.exe") + "\"" + string.Concat(args.Select(a => " \"" + a.Replace("\"", "\\\"") + "\"")));
             info.UseShellExecute = false;
+            // A culture that writes a decimal comma, which must not reach the JSON.
+            info.EnvironmentVariables["LC_ALL"] = "de_DE.UTF-8";
             info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
             using (Process valneNo = Process.Start(info))

@@ -240,12 +240,13 @@ class ValneNo
                                         {
                                             object val = reader.GetValue(i);
                                             // Only these CLR types are written as bare JSON
-                                            // values. Dates, GUIDs and byte arrays are quoted
-                                            // through ToString.
+                                            // values, numbers in the invariant culture so that a
+                                            // decimal comma never reaches the JSON. Dates, GUIDs
+                                            // and byte arrays are quoted through ToString.
                                             if (val is bool)
                                                 sb.Append(((bool)val) ? "true" : "false");
                                             else if (val is int || val is long || val is short || val is byte || val is decimal || val is double || val is float)
-                                                sb.Append(val.ToString());
+                                                sb.Append(Convert.ToString(val, System.Globalization.CultureInfo.InvariantCulture));
                                             else
                                                 sb.Append("\"").Append(EscapeJson(val.ToString())).Append("\"");
                                         }
@@ -306,9 +307,9 @@ class ValneNo
         if (string.IsNullOrEmpty(s)) return false;
         string trimmed = s.TrimStart('\uFEFF', '\u200B', '\0', ' ', '\t', '\r', '\n', '-', '/');
         if (trimmed.Length == 0) return false;
-        string up = trimmed.ToUpperInvariant();
-        // Each keyword needs a trailing space, so "SELECT*" or "SELECT\n" fails this check and is
-        // tried as base64 first.
+        // A line break or tab after the keyword counts as the space, so "SELECT\nid" is SQL, while
+        // "SELECT*" fails this check and is tried as base64 first.
+        string up = trimmed.ToUpperInvariant().Replace('\r', ' ').Replace('\n', ' ').Replace('\t', ' ');
         return up.StartsWith("SET ") ||
                up.StartsWith("SELECT ") ||
                up.StartsWith("IF ") ||
@@ -506,14 +507,18 @@ class ValneNo
                     {
                         // Force fast connect timeout (1s) for local fallbacks to prevent long stalls
                         string localConnString = Regex.Replace(connString, @"Connect(?:ion)?\s*Timeout=\d+", "Connect Timeout=1", RegexOptions.IgnoreCase);
+                        // Only the server's own key=value is swapped, so a dot or the server's name
+                        // elsewhere, such as in the database name or password, stays as it is.
+                        string serverPart = serverMatch.Value;
+                        string serverKey = serverPart.Substring(0, serverPart.IndexOf('=') + 1);
                         string[] fallbackServers = new string[] {
-                            localConnString.Replace(server, "127.0.0.1"),
-                            localConnString.Replace(server, "."),
-                            localConnString.Replace(server, "localhost"),
-                            localConnString.Replace(server, "127.0.0.1\\SQLEXPRESS"),
-                            localConnString.Replace(server, ".\\SQLEXPRESS"),
-                            localConnString.Replace(server, "np:\\\\.\\pipe\\sql\\query"),
-                            localConnString.Replace(server, "np:\\\\.\\pipe\\MSSQL$SQLEXPRESS\\sql\\query")
+                            localConnString.Replace(serverPart, serverKey + "127.0.0.1"),
+                            localConnString.Replace(serverPart, serverKey + "."),
+                            localConnString.Replace(serverPart, serverKey + "localhost"),
+                            localConnString.Replace(serverPart, serverKey + "127.0.0.1\\SQLEXPRESS"),
+                            localConnString.Replace(serverPart, serverKey + ".\\SQLEXPRESS"),
+                            localConnString.Replace(serverPart, serverKey + "np:\\\\.\\pipe\\sql\\query"),
+                            localConnString.Replace(serverPart, serverKey + "np:\\\\.\\pipe\\MSSQL$SQLEXPRESS\\sql\\query")
                         };
 
                         // The first alias that opens is returned. Errors from the others are
@@ -541,7 +546,8 @@ class ValneNo
     {
         if (string.IsNullOrEmpty(s)) return "";
         // Backslashes are escaped first so the backslashes added later are not doubled. Other
-        // control characters pass through unescaped.
-        return s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
+        // control characters, which JSON forbids raw, become \u escapes.
+        string escaped = s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
+        return Regex.Replace(escaped, "[\\x00-\\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4"));
     }
 }
