@@ -330,11 +330,11 @@ namespace KdsSyncServer
                                  "Automatic startup: Enabled on system boot / restart";
             pnlCard.Controls.Add(lblServiceInfo);
 
-            Label sp = new Label();
-            sp.BorderStyle = BorderStyle.Fixed3D;
-            sp.Location = new Point(16, 92);
-            sp.Size = new Size(420, 2);
-            pnlCard.Controls.Add(sp);
+            Label separator = new Label();
+            separator.BorderStyle = BorderStyle.Fixed3D;
+            separator.Location = new Point(16, 92);
+            separator.Size = new Size(420, 2);
+            pnlCard.Controls.Add(separator);
 
             lblIpTitle = new Label();
             lblIpTitle.Font = new Font("Segoe UI", 9.5F, FontStyle.Bold);

@@ -76,18 +76,18 @@ class ValneNo
             int connIdx = -1;
             for (int i = 0; i < decodedArgs.Count; i++)
             {
-                string itemStr = decodedArgs[i];
+                string decodedArg = decodedArgs[i];
                 // Check for standard SQL Server connection string keywords
-                if (itemStr.IndexOf("Server=", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    itemStr.IndexOf("Data Source=", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    itemStr.IndexOf("Initial Catalog=", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    itemStr.IndexOf("Integrated Security=", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    itemStr.IndexOf("User Id=", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (decodedArg.IndexOf("Server=", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    decodedArg.IndexOf("Data Source=", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    decodedArg.IndexOf("Initial Catalog=", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    decodedArg.IndexOf("Integrated Security=", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    decodedArg.IndexOf("User Id=", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     // Keywords are matched anywhere in the text, unlike DecodeArg's prefix check.
                     // The first argument containing one wins, even if other arguments also contain
                     // them.
-                    connString = itemStr;
+                    connString = decodedArg;
                     connIdx = i;
                     break;
                 }
@@ -406,12 +406,12 @@ class ValneNo
             }
         }
         // If it already looks like standard connection string or SQL query, return it directly
-        string upperTrimmedStart = trimmed.ToUpperInvariant();
-        if (upperTrimmedStart.StartsWith("SERVER=") ||
-            upperTrimmedStart.StartsWith("DATA SOURCE=") ||
-            upperTrimmedStart.StartsWith("INITIAL CATALOG=") ||
-            upperTrimmedStart.StartsWith("INTEGRATED SECURITY=") ||
-            upperTrimmedStart.StartsWith("USER ID=") ||
+        string upperTrimmed = trimmed.ToUpperInvariant();
+        if (upperTrimmed.StartsWith("SERVER=") ||
+            upperTrimmed.StartsWith("DATA SOURCE=") ||
+            upperTrimmed.StartsWith("INITIAL CATALOG=") ||
+            upperTrimmed.StartsWith("INTEGRATED SECURITY=") ||
+            upperTrimmed.StartsWith("USER ID=") ||
             IsSqlText(trimmed))
         {
             return CleanSqlText(trimmed);
@@ -432,11 +432,11 @@ class ValneNo
         int connectTimeout = 2;
         // A caller's connect timeout is kept only when it is between 1 and 5. For example, 30 or 0
         // becomes 2.
-        Match toMatch = Regex.Match(connString, @"Connect(?:ion)?\s*Timeout=(\d+)", RegexOptions.IgnoreCase);
-        if (toMatch.Success)
+        Match timeoutMatch = Regex.Match(connString, @"Connect(?:ion)?\s*Timeout=(\d+)", RegexOptions.IgnoreCase);
+        if (timeoutMatch.Success)
         {
             int parsed;
-            if (int.TryParse(toMatch.Groups[1].Value, out parsed) && parsed > 0 && parsed <= 5)
+            if (int.TryParse(timeoutMatch.Groups[1].Value, out parsed) && parsed > 0 && parsed <= 5)
             {
                 connectTimeout = parsed;
             }
@@ -511,7 +511,7 @@ class ValneNo
                         // elsewhere, such as in the database name or password, stays as it is.
                         string serverPart = serverMatch.Value;
                         string serverKey = serverPart.Substring(0, serverPart.IndexOf('=') + 1);
-                        string[] fallbackServers = new string[] {
+                        string[] fallbackConnStrings = new string[] {
                             localConnString.Replace(serverPart, serverKey + "127.0.0.1"),
                             localConnString.Replace(serverPart, serverKey + "."),
                             localConnString.Replace(serverPart, serverKey + "localhost"),
@@ -523,11 +523,11 @@ class ValneNo
 
                         // The first alias that opens is returned. Errors from the others are
                         // swallowed.
-                        foreach (string fallbackStr in fallbackServers)
+                        foreach (string fallbackConnString in fallbackConnStrings)
                         {
                             try
                             {
-                                SqlConnection conn = new SqlConnection(fallbackStr);
+                                SqlConnection conn = new SqlConnection(fallbackConnString);
                                 conn.Open();
                                 return conn;
                             }
