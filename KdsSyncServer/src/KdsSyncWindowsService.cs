@@ -34,7 +34,7 @@ namespace KdsSyncServer
             serverThread.IsBackground = true;
             serverThread.Start();
             
-            Program.Log("[SERVICE] Nexus KDS Local Sync Server service started successfully on port " + 8088);
+            Program.Log("[SERVICE] Nexus KDS Local Sync Server service started successfully on port 8088");
         }
 
         protected override void OnStop()

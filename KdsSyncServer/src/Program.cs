@@ -298,7 +298,7 @@ namespace KdsSyncServer
             lblHeaderSubtitle = new Label();
             // The port 8088 is written here and again in the running status text. Both must change
             // together.
-            lblHeaderSubtitle.Text = "Background Windows Service for KDS & CDS Displays (Port " + 8088 + ")";
+            lblHeaderSubtitle.Text = "Background Windows Service for KDS & CDS Displays (Port 8088)";
             // Without this the Label takes & as a mnemonic prefix and shows "KDS _CDS".
             lblHeaderSubtitle.UseMnemonic = false;
             lblHeaderSubtitle.Font = new Font("Segoe UI", 9.5F, FontStyle.Regular);
@@ -435,7 +435,7 @@ namespace KdsSyncServer
                         // disables Restart and offers Start.
                         if (sc.Status == ServiceControllerStatus.Running)
                         {
-                            lblStatusText.Text = "● Service Status: RUNNING (Port " + 8088 + ")";
+                            lblStatusText.Text = "● Service Status: RUNNING (Port 8088)";
                             lblStatusText.ForeColor = Color.FromArgb(22, 163, 74);
                             btnToggle.Text = "Stop Service";
                             btnToggle.BackColor = Color.FromArgb(239, 68, 68);

@@ -271,10 +271,9 @@ class ValneNo
         }
         catch (SqlException sqlEx)
         {
-            string msg = sqlEx.Message;
             // Only the first 100 characters of the query are echoed.
             string queryFragment = string.IsNullOrEmpty(query) ? "" : " (Query: " + (query.Length > 100 ? query.Substring(0, 100) : query) + ")";
-            Console.Error.WriteLine("SQL_ERROR: " + msg + queryFragment);
+            Console.Error.WriteLine("SQL_ERROR: " + sqlEx.Message + queryFragment);
             return 1;
         }
         catch (Exception ex)
@@ -365,8 +364,7 @@ class ValneNo
             // check can come back as unrelated UTF-8 text. Invalid characters throw, and an empty
             // string means the input is left as it was.
             byte[] bytes = Convert.FromBase64String(cleaned);
-            string decoded = System.Text.Encoding.UTF8.GetString(bytes);
-            return decoded;
+            return System.Text.Encoding.UTF8.GetString(bytes);
         } catch {
             return "";
         }
