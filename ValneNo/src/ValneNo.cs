@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 
 // Simple C# utility to execute SQL queries directly on SQL Server
 // without requiring PowerShell modules (SqlServer, System.Data.SqlClient).
-// Compile with: csc /reference:System.Data.dll .\src\backend\ValneNo.cs
+// Compile with: csc /reference:System.Data.dll .\src\ValneNo.cs
 
 class ValneNo
 {
